@@ -1,0 +1,108 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// the game run in this process as the start joins it, on a fixed step, and other game processes started by the
+// start command; everything is stopped again, and the player prefs and host list are temporary files
+public class Play : IDisposable
+{
+	private static readonly TextWriter _console = Console.Out;
+	private readonly StringWriter _output = new StringWriter();
+	private readonly List<Peer> _peers = new List<Peer>();
+	private readonly string _dir = Directory.CreateTempSubdirectory("game-test").FullName;
+	public string masterServer { get { return Path.Combine(_dir, "hosts"); } }
+
+	public Play(string level = "Lobby")
+	{
+		Environment.SetEnvironmentVariable("PLAYER_PREFS", Path.Combine(_dir, "prefs"));
+		Environment.SetEnvironmentVariable("MASTER_SERVER", masterServer);
+		Console.SetOut(TextWriter.Synchronized(_output));
+		Engine.levelBuilder = Levels.Build;
+		OVRManager.display = new OVRDisplay();
+		Application.LoadLevel(level);
+		Wait(0.1f);
+	}
+
+	public string Out { get { return _output.ToString(); } }
+
+	public void Run(params string[] commands)
+	{
+		foreach (string command in commands) {
+			Commands.Run(command);
+			do Wait(1 / 60f); while (!Commands.ready);
+		}
+	}
+
+	public void Wait(float seconds)
+	{
+		for (float t = 0; t < seconds; t += 1 / 60f) Engine.Step(1 / 60f);
+	}
+
+	// runs frames until the condition holds, on the clock, as other processes run beside this one
+	public void Until(Func<bool> condition, string what, double seconds = 20)
+	{
+		var clock = Stopwatch.StartNew();
+		while (!condition()) {
+			Assert.True(clock.Elapsed.TotalSeconds < seconds, "waited for " + what + "\n--- this process:\n" + Out + string.Concat(_peers.Select(p => "\n--- other process:\n" + p.Out)));
+			Engine.Step(1 / 60f);
+			Thread.Sleep(4);
+		}
+	}
+	public void Until(string line) { Until(() => Out.Contains(line), line); }
+	public void Until(Peer peer, string line) { Until(() => peer.Out.Contains(line), line); }
+
+	public Peer Start(params string[] args)
+	{
+		var peer = new Peer(args, Path.Combine(_dir, "prefs" + _peers.Count), masterServer);
+		_peers.Add(peer);
+		return peer;
+	}
+
+	public static string Name(string output) { return Regex.Match(output, "player name: (.+)").Groups[1].Value; }
+
+	public GameObject Find(string name) { return Engine.objects.Find(o => o.name == name); }
+
+	public void Dispose()
+	{
+		Engine.Reset();
+		_peers.ForEach(p => p.Dispose());
+		Console.SetOut(_console);
+		Directory.Delete(_dir, true);
+	}
+}
+
+// a game process started as a user starts it, driven by its typed commands
+public class Peer : IDisposable
+{
+	private readonly Process _process;
+	private readonly StringBuilder _output = new StringBuilder();
+
+	public Peer(string[] args, string prefs, string masterServer)
+	{
+		var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+		start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+		foreach (string a in args) start.ArgumentList.Add(a);
+		start.Environment["PLAYER_PREFS"] = prefs;
+		start.Environment["MASTER_SERVER"] = masterServer;
+		_process = new Process { StartInfo = start };
+		_process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+		_process.Start();
+		_process.BeginOutputReadLine();
+	}
+
+	public string Out { get { lock (_output) return _output.ToString(); } }
+	public void Send(params string[] commands) { foreach (string c in commands) _process.StandardInput.WriteLine(c); }
+
+	public void Dispose()
+	{
+		if (!_process.HasExited) {
+			Send("quit");
+			if (!_process.WaitForExit(3000)) _process.Kill();
+		}
+		_process.WaitForExit();
+	}
+}
