@@ -33,7 +33,7 @@ public class Play : IDisposable
 	{
 		foreach (string command in commands) {
 			Commands.Run(command);
-			do Wait(1 / 60f); while (!Commands.ready);
+			do Wait(2 / 60f); while (!Commands.ready);
 		}
 	}
 
@@ -59,7 +59,48 @@ public class Play : IDisposable
 	{
 		var peer = new Peer(args, Path.Combine(_dir, "prefs" + _peers.Count), masterServer);
 		_peers.Add(peer);
+		Until(peer, "Level: ");
 		return peer;
+	}
+
+	// another process creates a room (after its own commands)
+	public Peer Host(params string[] commands)
+	{
+		Peer host = Start();
+		host.Send(commands);
+		host.Send("key F1", "click Create Room");
+		Until(host, "Level: Room");
+		room = Regex.Match(host.Out, "Creating room: (.+)").Groups[1].Value;
+		return host;
+	}
+	public string room;
+
+	// this process joins that room through the debug GUI
+	public void Join(Peer host)
+	{
+		if (!UnityMasterServer.Instance.debug) Run("key F1");
+		Run("click Refresh Room List");
+		Until("[" + room + " (1/5)]");
+		Run("click " + room + " (1/5)");
+		Until(() => Out.Contains("Level: Room") && UnityMasterServer.Instance.players.Count == 2 && host.Out.Contains(Name(Out) + " joined"), "join");
+	}
+
+	// both take their slots and the match starts
+	public void Match(Peer host, string hostSlot, string mySlot)
+	{
+		host.Send("click " + hostSlot);
+		Until(host, "TakeSlot");
+		Until("TakeSlot");
+		Run("click " + mySlot);
+		Until(() => Regex.Matches(host.Out, "Initialized.").Count == 2 && Regex.Matches(Out, "Initialized.").Count == 2, "both spawned");
+	}
+
+	public static bool InOrder(string output, params string[] lines)
+	{
+		int at = 0;
+		foreach (string line in lines)
+			if ((at = output.IndexOf(line, at)) < 0) return false;
+		return true;
 	}
 
 	public static string Name(string output) { return Regex.Match(output, "player name: (.+)").Groups[1].Value; }
