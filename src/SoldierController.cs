@@ -335,6 +335,7 @@ public class SoldierController : PlayerController {
 		crossFade2.CrossFadeTo(stoneTexture, new Vector2(0.0f, 0.0f), new Vector2(1.0f, 1.0f));
 		CrossFade crossFade3 = (CrossFade)_soldierBody.Find("SoldierRigged:Body").GetComponent(typeof(CrossFade));
 		crossFade3.CrossFadeTo(stoneTexture, new Vector2(0.0f, 0.0f), new Vector2(1.0f, 1.0f));
+		((StoneEffect)_stoneEffect.GetComponent(typeof(StoneEffect))).StartTransition();
 
 		soundController.volume = 0.25f;
 		soundController.PlayOneShot(stoneEffectSound);

@@ -203,9 +203,9 @@ namespace UnityEngine
 					float r = s.radius + radius;
 					Vector3 center = go.transform.position, toCenter = center - origin;
 					float along = Vector3.Dot(toCenter, dir), d2 = Vector3.Dot(toCenter, toCenter) - along * along;
-					if (Vector3.Dot(toCenter, toCenter) <= r * r || d2 > r * r) continue;
-					float t = along - (float)Math.Sqrt(r * r - d2);
-					if (t < 0 || t > maxDistance) continue;
+					if (Vector3.Dot(toCenter, toCenter) < r * r * 0.99f || d2 > r * r || along < 0) continue;
+					float t = Math.Max(0, along - (float)Math.Sqrt(r * r - d2));
+					if (t > maxDistance) continue;
 					Vector3 point = origin + dir * t;
 					hits.Add(new RaycastHit { collider = s, distance = t, point = point, normal = (point - center).normalized });
 				}

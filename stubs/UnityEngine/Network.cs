@@ -220,10 +220,11 @@ namespace UnityEngine
 		internal static void Send(Msg m)
 		{
 			m.sender = me;
+			if (!_sendingDisabled.Contains(m.group) || m.kind == Msg.DestroyOwned) {
+				if (_client && m.target != me) _peers.ForEach(p => p.Send(m));
+				if (_server) Forward(m);
+			}
 			if (m.Reaches(me)) Execute(m);
-			if (_sendingDisabled.Contains(m.group) && m.kind != Msg.DestroyOwned) return;
-			if (_client && m.target != me) _peers.ForEach(p => p.Send(m));
-			if (_server) Forward(m);
 		}
 
 		private static void Forward(Msg m)
@@ -264,8 +265,8 @@ namespace UnityEngine
 				} else if (m.kind == Msg.Closed) {
 					Disconnect();
 				} else {
-					if (m.Reaches(me)) Execute(m);
 					if (_server) Forward(m);
+					if (m.Reaches(me)) Execute(m);
 				}
 			}
 		}

@@ -47,10 +47,15 @@ public class Play : IDisposable
 	{
 		var clock = Stopwatch.StartNew();
 		while (!condition()) {
-			Assert.True(clock.Elapsed.TotalSeconds < seconds, "waited for " + what + "\n--- this process:\n" + Out + string.Concat(_peers.Select(p => "\n--- other process:\n" + p.Out)));
+			Assert.True(clock.Elapsed.TotalSeconds < seconds, "waited for " + what + "\n--- this process:\n" + Tail(Out) + string.Concat(_peers.Select(p => "\n--- other process:\n" + Tail(p.Out))));
 			Engine.Step(1 / 60f);
 			Thread.Sleep(4);
 		}
+	}
+	public void Idle(double seconds)
+	{
+		var clock = Stopwatch.StartNew();
+		Until(() => clock.Elapsed.TotalSeconds > seconds, "time");
 	}
 	public void Until(string line) { Until(() => Out.Contains(line), line); }
 	public void Until(Peer peer, string line) { Until(() => peer.Out.Contains(line), line); }
@@ -75,6 +80,19 @@ public class Play : IDisposable
 	}
 	public string room;
 
+	// this process creates a room, and another process joins it through the debug GUI
+	public Peer Guest(params string[] commands)
+	{
+		Run("key F1", "click Create Room");
+		Until("Level: Room");
+		room = Regex.Match(Out, "Creating room: (.+)").Groups[1].Value;
+		Peer guest = Start();
+		guest.Send(commands);
+		guest.Send("key F1", "click Refresh Room List", "wait 1", "click " + room + " (1/5)");
+		Until(() => UnityMasterServer.Instance.players.Count == 2 && guest.Out.Contains("Level: Room"), "guest joined");
+		return guest;
+	}
+
 	// this process joins that room through the debug GUI
 	public void Join(Peer host)
 	{
@@ -86,13 +104,12 @@ public class Play : IDisposable
 	}
 
 	// both take their slots and the match starts
-	public void Match(Peer host, string hostSlot, string mySlot)
+	public void Match(Peer other, string otherSlot, string mySlot)
 	{
-		host.Send("click " + hostSlot);
-		Until(host, "TakeSlot");
-		Until("TakeSlot");
+		int spawned = Regex.Matches(Out, "Initialized.").Count + 2;
+		other.Send("click " + otherSlot);
 		Run("click " + mySlot);
-		Until(() => Regex.Matches(host.Out, "Initialized.").Count == 2 && Regex.Matches(Out, "Initialized.").Count == 2, "both spawned");
+		Until(() => Regex.Matches(other.Out, "Initialized.").Count == spawned && Regex.Matches(Out, "Initialized.").Count == spawned, "both spawned");
 	}
 
 	public static bool InOrder(string output, params string[] lines)
@@ -103,6 +120,7 @@ public class Play : IDisposable
 		return true;
 	}
 
+	private static string Tail(string output) { return output.Substring(Math.Max(0, output.Length - 3000)); }
 	public static string Name(string output) { return Regex.Match(output, "player name: (.+)").Groups[1].Value; }
 
 	public GameObject Find(string name) { return Engine.objects.Find(o => o.name == name); }
@@ -124,15 +142,17 @@ public class Peer : IDisposable
 
 	public Peer(string[] args, string prefs, string masterServer)
 	{
-		var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+		var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
 		start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
 		foreach (string a in args) start.ArgumentList.Add(a);
 		start.Environment["PLAYER_PREFS"] = prefs;
 		start.Environment["MASTER_SERVER"] = masterServer;
 		_process = new Process { StartInfo = start };
 		_process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+		_process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
 		_process.Start();
 		_process.BeginOutputReadLine();
+		_process.BeginErrorReadLine();
 	}
 
 	public string Out { get { lock (_output) return _output.ToString(); } }
