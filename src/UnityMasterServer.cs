@@ -420,7 +420,7 @@ public class UnityMasterServer : MonoBehaviour {
 	
 	void OnPlayerDisconnected(NetworkPlayer player){
 		Debug.Log("Player " + player + " disconnected");
-		networkView.RPC("RemovePlayerFromList", RPCMode.AllBuffered, player);
+		networkView.RPC("RemovePlayerFromList", RPCMode.All, player);
 		Debug.Log("Cleaning up after player...");
 		Network.RemoveRPCs(player);
 		Network.DestroyPlayerObjects(player);

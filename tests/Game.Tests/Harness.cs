@@ -131,6 +131,8 @@ public class Play : IDisposable
 		_peers.ForEach(p => p.Dispose());
 		Console.SetOut(_console);
 		Directory.Delete(_dir, true);
+		string[] errors = (Out + string.Concat(_peers.Select(p => p.Out))).Split('\n').Where(l => l.Contains("Exception")).ToArray();
+		Assert.True(errors.Length == 0, string.Join("\n", errors));
 	}
 }
 
