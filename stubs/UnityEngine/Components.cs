@@ -71,7 +71,7 @@ namespace UnityEngine
 	}
 
 	public enum AnimationBlendMode { Blend, Additive }
-	public enum WrapMode { Default, Once, Loop }
+	public enum WrapMode { Once, Loop }
 
 	public class AnimationState
 	{

@@ -22,7 +22,7 @@ namespace UnityEngine
 
 	public enum RPCMode { Server, Others, OthersBuffered, All, AllBuffered }
 	public enum NetworkConnectionError { NoError, CreateSocketOrThreadFailure }
-	public enum MasterServerEvent { RegistrationSucceeded, HostListReceived }
+	public enum MasterServerEvent { HostListReceived }
 
 	public class HostData
 	{
@@ -136,7 +136,6 @@ namespace UnityEngine
 
 		public static NetworkPlayer player { get { return new NetworkPlayer(me); } }
 		public static bool isServer { get { return _server; } }
-		public static bool isClient { get { return _client; } }
 		public static NetworkPlayer[] connections { get { return _peers.Select(p => new NetworkPlayer(p.player)).ToArray(); } }
 		public static bool HavePublicAddress() { return false; }
 
