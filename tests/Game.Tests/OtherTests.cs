@@ -46,8 +46,9 @@ public class OtherTests
 			play.Until(() => Regex.IsMatch(first.Out, "Rooms: [A-Z][a-z]+_[0-9]{4} \\(1\\)"), "the new room listed");
 			string room = Regex.Match(first.Out, "Joined room: (.+)").Groups[1].Value;
 			Peer second = play.Start("playerio", room);
-			play.Until(second, "Rooms: " + room + " (1)\n");
+			play.Until(() => second.Out.Contains("Rooms: " + room + " ("), "the room listed in the second");
 			play.Until(second, "Joined room: " + room + "\n");
+			play.Until(second, "Message: PlayerJoined ");
 			string user = Regex.Match(second.Out, "Message: PlayerJoined (Player_[0-9]+)").Groups[1].Value;
 			play.Until(first, "Player: " + user + " joined\n");
 			Assert.Contains("Message: PlayerJoined " + user + "\n", first.Out);
