@@ -48,6 +48,15 @@ public static class Commands
 	{
 		string[] words = line.Trim().Split(' ');
 		string rest = line.Trim().Substring(words[0].Length).Trim();
+		try {
+			Run(words, rest);
+		} catch (Exception) {
+			Engine.Print("Unknown command: " + line);
+		}
+	}
+
+	private static void Run(string[] words, string rest)
+	{
 		Func<int, float> number = i => float.Parse(words[i], CultureInfo.InvariantCulture);
 		switch (words[0]) {
 			case "key": Input.Key((KeyCode)Enum.Parse(typeof(KeyCode), rest)); break;
@@ -58,7 +67,7 @@ public static class Commands
 			case "level": Application.LoadLevel(rest); break;
 			case "wait": _waitUntil = Time.time + number(1); break;
 			case "quit": Application.Quit(); break;
-			default: Engine.Print("Unknown command: " + line); break;
+			default: throw new ArgumentException(words[0]);
 		}
 	}
 }
