@@ -34,10 +34,7 @@ namespace UnityEngine
 		// takes a built object out of the scene and keeps it as the prefab of its name
 		public static void Prefab(GameObject go)
 		{
-			foreach (GameObject o in Tree(go)) {
-				o.isPrefab = true;
-				objects.Remove(o);
-			}
+			foreach (GameObject o in Tree(go)) objects.Remove(o);
 			prefabs[go.name] = go;
 		}
 

@@ -44,7 +44,7 @@ namespace UnityEngine
 	{
 		public string tag = "Untagged";
 		public int layer;
-		internal bool activeSelf = true, keep, isPrefab;
+		internal bool activeSelf = true, keep;
 		internal readonly List<Component> components = new List<Component>();
 		public Transform transform;
 
@@ -69,7 +69,7 @@ namespace UnityEngine
 			var c = (Component)Activator.CreateInstance(type);
 			c.gameObject = this;
 			components.Add(c);
-			if (!Engine.loading && !isPrefab) Engine.Awake(c);
+			if (!Engine.loading) Engine.Awake(c);
 			return c;
 		}
 		public T GetComponent<T>() where T : Component { return (T)GetComponent(typeof(T)); }
