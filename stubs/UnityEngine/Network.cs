@@ -143,7 +143,6 @@ namespace UnityEngine
 		{
 			try {
 				_listener = new TcpListener(IPAddress.Loopback, listenPort);
-				_listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 				_listener.Start();
 			} catch (SocketException) {
 				_listener = null;
