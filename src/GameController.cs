@@ -203,10 +203,10 @@ public class GameController : MonoBehaviour
 	}
 
 	[RPC]
-	public void SwordHit(NetworkPlayer soldier, NetworkPlayer medusa){
+	public void SwordHit(int soldierSlot){
 		foreach(NetworkPlayer p in Network.connections){
 			if(UnityMasterServer.Instance.GetPlayerDataByNetworkPlayer(p).model != null){
-				networkView.RPC("HandleSwordHit", p, soldier, medusa);
+				networkView.RPC("HandleSwordHit", p, soldierSlot);
 			}
 		}
 	}

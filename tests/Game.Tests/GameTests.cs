@@ -63,6 +63,8 @@ public class GameTests
 			Assert.True(Play.InOrder(play.Out, "HUD: " + Play.Name(host.Out) + " was killed by " + Play.Name(play.Out) + "\n", "HUD: The soldiers have won!\n"), play.Out);
 			play.Until(host, "HUD: The soldiers have won!\n");
 			play.Until(host, "Animation Medusa/Medusa: Death\n");
+			GameController.Instance.networkView.RPC("SwordHit", RPCMode.Server, 1);
+			play.Until(() => Regex.Matches(play.Out, "was killed by").Count == 2, "the relayed sword hit");
 		}
 	}
 
