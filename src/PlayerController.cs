@@ -55,6 +55,7 @@ public class PlayerController : MonoBehaviour {
 	public virtual void Start () {
 		_controlSchemes = new List<int>();
 		_controlSchemes.Add(CONTROL_SCHEME_MOUSE_BODY);
+		_controlSchemes.Add(CONTROL_SCHEME_BODY_FOLLOW);
 
 		_lastAttackTime = Time.time;
 
@@ -85,8 +86,6 @@ public class PlayerController : MonoBehaviour {
 				CheckControlScheme();
 			}
 
-			float yRot = _trackingSpace.rotation.eulerAngles.y;
-			
 			if (controlScheme == CONTROL_SCHEME_MOUSE_BODY) {
 				float delta = Input.GetAxis("Mouse X") * _bodyRotationSpeed;
 				if (delta == 0.0f) {
@@ -97,11 +96,11 @@ public class PlayerController : MonoBehaviour {
 				}
 				_yRotation += delta;
 
-				_trackingSpace.rotation = Quaternion.Euler(_trackingSpace.rotation.eulerAngles.x, yRot + _yRotation - _cameraOffset, _trackingSpace.rotation.eulerAngles.z);
+				_trackingSpace.rotation = Quaternion.Euler(_trackingSpace.rotation.eulerAngles.x, _yRotation - _cameraOffset, _trackingSpace.rotation.eulerAngles.z);
 			} else if(controlScheme == CONTROL_SCHEME_BODY_FOLLOW) {
 				_lastPosition = transform.position;
 
-				_trackingSpace.rotation = Quaternion.Euler(_trackingSpace.rotation.eulerAngles.x, yRot - _cameraOffset, _trackingSpace.rotation.eulerAngles.z);
+				_trackingSpace.rotation = Quaternion.Euler(_trackingSpace.rotation.eulerAngles.x, -_cameraOffset, _trackingSpace.rotation.eulerAngles.z);
 			}
 			if (Input.GetButtonDown("Jump")) OVRManager.display.RecenterPose();
 		}

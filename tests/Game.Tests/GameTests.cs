@@ -46,6 +46,14 @@ public class GameTests
 			Assert.Equal(90, eye.localRotation.eulerAngles.y, 1);
 			play.Run("press Jump", "wait 0.1");
 			Assert.Equal(0, eye.localRotation.eulerAngles.y % 360, 1);
+			play.Run("hold Mouse X 0.5", "wait 0.6", "key F2", "wait 0.1");
+			Assert.Equal(PlayerController.CONTROL_SCHEME_BODY_FOLLOW, soldier.GetComponent<SoldierController>().controlScheme);
+			Transform tracking = eye.parent;
+			float turned = soldier.rotation.eulerAngles.y;
+			play.Wait(0.5f);
+			Assert.InRange(turned, 30, 330);
+			Assert.Equal(turned, tracking.rotation.eulerAngles.y, 1);
+			Assert.Equal(turned, soldier.rotation.eulerAngles.y, 1);
 		}
 	}
 
