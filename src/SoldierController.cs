@@ -301,6 +301,7 @@ public class SoldierController : PlayerController {
 
 		// triggered by another network instance
 		_soldierBody.parent = null; // detaches from clone
+		_gazeTarget.gameObject.SetActive(false); // its gaze target hangs on the head and left with the body
 
 		soundController.volume = 1.0f;
 		soundController.PlayOneShot(arrowDeathSound);
