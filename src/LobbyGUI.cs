@@ -84,6 +84,10 @@ public class LobbyGUI : MonoBehaviour
         RaycastHit hit;
         if(Physics.Linecast(lineCastStart, lineCastEnd, out hit)) {
 			if(!hit.collider.isTrigger) {
+				if(_currentButtonScript != null && _currentButtonScript.gameObject != hit.collider.gameObject) {
+					_currentButtonScript.UnHighlight();
+					_currentButtonScript = null;
+				}
 				if(hit.collider.gameObject.name == "CreateRoomButton") {
 					if(_currentButtonScript == null) {
 						_currentButtonScript = (Button) createRoomButton.GetComponent(typeof(Button));
@@ -100,17 +104,17 @@ public class LobbyGUI : MonoBehaviour
 					if(!UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection"))) {
 						_roomListUpdated = false;
 						UnityMasterServer.Instance.UpdateRoomList();
-						TextButton button = _currentButtonScript as TextButton;
+						TextButton button = (TextButton) refreshRoomsButton.GetComponent(typeof(TextButton));
 						button.SetText("Searching...");
 					}
 				} else if(hit.collider.gameObject.name == "BottomArrowButton") {
 					if(_currentButtonScript == null) {
 						_currentButtonScript = (Button) downArrowButton.GetComponent(typeof(Button));
-						if(_roomListOffset + 4 < UnityMasterServer.Instance.roomList.Length) {
+						if(UnityMasterServer.Instance.roomList != null && _roomListOffset + 4 < UnityMasterServer.Instance.roomList.Length) {
 							_currentButtonScript.Highlight();
 						}
 					}
-					if(!UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection")) && _roomListOffset + 4 < UnityMasterServer.Instance.roomList.Length) {
+					if(!UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection")) && UnityMasterServer.Instance.roomList != null && _roomListOffset + 4 < UnityMasterServer.Instance.roomList.Length) {
 						_roomListOffset++;
 						ShowRooms();
 					}
@@ -134,7 +138,7 @@ public class LobbyGUI : MonoBehaviour
 					
 					}
 				} else if(hit.collider.gameObject.name == "RoomButton1") {
-					if(UnityMasterServer.Instance.roomList[_roomListOffset].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
+					if(UnityMasterServer.Instance.roomList != null && UnityMasterServer.Instance.roomList[_roomListOffset].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
 						if(_currentButtonScript == null) {
 							_currentButtonScript = (Button) roomButton1.GetComponent(typeof(Button));
 							_currentButtonScript.Highlight();
@@ -144,7 +148,7 @@ public class LobbyGUI : MonoBehaviour
 						}
 					}
 				} else if(hit.collider.gameObject.name == "RoomButton2") {
-					if(UnityMasterServer.Instance.roomList[_roomListOffset + 1].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
+					if(UnityMasterServer.Instance.roomList != null && UnityMasterServer.Instance.roomList[_roomListOffset + 1].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
 						if(_currentButtonScript == null) {
 							_currentButtonScript = (Button) roomButton2.GetComponent(typeof(Button));
 							_currentButtonScript.Highlight();
@@ -154,7 +158,7 @@ public class LobbyGUI : MonoBehaviour
 						}
 					}
 				} else if(hit.collider.gameObject.name == "RoomButton3") {
-					if(UnityMasterServer.Instance.roomList[_roomListOffset + 2].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
+					if(UnityMasterServer.Instance.roomList != null && UnityMasterServer.Instance.roomList[_roomListOffset + 2].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
 						if(_currentButtonScript == null) {
 							_currentButtonScript = (Button) roomButton3.GetComponent(typeof(Button));
 							_currentButtonScript.Highlight();
@@ -164,7 +168,7 @@ public class LobbyGUI : MonoBehaviour
 						}
 					}
 				} else if(hit.collider.gameObject.name == "RoomButton4") {
-					if(UnityMasterServer.Instance.roomList[_roomListOffset + 3].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
+					if(UnityMasterServer.Instance.roomList != null && UnityMasterServer.Instance.roomList[_roomListOffset + 3].connectedPlayers < UnityMasterServer.Instance.maxPlayers) {
 						if(_currentButtonScript == null) {
 							_currentButtonScript = (Button) roomButton4.GetComponent(typeof(Button));
 							_currentButtonScript.Highlight();

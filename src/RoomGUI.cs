@@ -97,6 +97,10 @@ public class RoomGUI : MonoBehaviour {
         RaycastHit hit;
 		if(Physics.Linecast(lineCastStart, lineCastEnd, out hit)) {
 			if(!hit.collider.isTrigger) {
+				if(_currentButtonScript != null && _currentButtonScript.gameObject != hit.collider.gameObject) {
+					_currentButtonScript.UnHighlight();
+					_currentButtonScript = null;
+				}
             	switch(hit.collider.gameObject.name) {
 				case "MedusaSlot":
 					if(_currentButtonScript == null && _interactionEnabled) {

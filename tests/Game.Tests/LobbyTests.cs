@@ -72,6 +72,9 @@ public class LobbyTests
 			Assert.Equal(0.5f, button.Find("Frame").renderer.material.color.r);
 			Assert.True(button.Find("Highlight").gameObject.activeInHierarchy);
 			Assert.Equal(1.1f, button.Find("Text").localScale.x, 3);
+			play.Run("look -45 0", "wait 0.1", "press ConfirmSelection");
+			Assert.Contains("Text RefreshRoomButton/Text: Searching...\n", play.Out);
+			Assert.DoesNotContain("Text CreateRoomButton/Text: Searching...\n", play.Out);
 			play.Run("look 0 0", "wait 0.1");
 			Assert.Equal(0.25f, button.Find("Frame").renderer.material.color.r);
 			Assert.False(button.Find("Highlight").gameObject.activeInHierarchy);
