@@ -23,9 +23,10 @@ public class Flicker : MonoBehaviour
 		if (_isAnimating == false){
 			_targetIntensity = UnityEngine.Random.Range(lowIntensity,highIntensty)/100;
 			_isAnimating = true;
+			_startTime = Time.time;
 			return;
 		} else {
-			_light.light.intensity= Mathf.Lerp(_light.light.intensity, _targetIntensity, Time.time * flickerSpeed);
+			_light.light.intensity= Mathf.Lerp(_light.light.intensity, _targetIntensity, (Time.time - _startTime) * flickerSpeed);
 
 			if (Mathf.Abs(_light.light.intensity-_targetIntensity) < 0.01f){
 				_isAnimating = false;

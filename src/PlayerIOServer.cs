@@ -202,6 +202,7 @@ public class PlayerIOServer : MonoBehaviour {
 		if (_playerIOConnection != null){
 			_playerIOConnection.OnMessage -= handler;	
 		}
+		_pendingHandlers.Remove(handler);
 	}
 	
 	private void HandleMessage(object sender, Message message) {
