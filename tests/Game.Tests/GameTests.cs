@@ -88,6 +88,7 @@ public class GameTests
 			play.Until("HUD: Medusa has defended her lair!\n");
 			Assert.True(Play.InOrder(play.Out, "Bow hit player: 0\n", "HUD: " + Play.Name(host.Out) + " took an arrow to the knee\n", "HUD: Medusa has defended her lair!\n"), play.Out);
 			Assert.Contains("Bow hit player: 0\n", host.Out);
+			// she walks up to the body and looks at it: no exception may be logged (Dispose checks)
 			play.Run("hold Forward 1.5", "wait 2");
 		}
 	}
