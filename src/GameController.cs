@@ -47,7 +47,7 @@ public class GameController : MonoBehaviour
 		}
 		_instance = this;
 		Hud.isCrossHairOn = false;
-		if(UnityMasterServer.Instance.GetPlayerDataByNetworkPlayer(Network.player).slot == 0) {
+		if(UnityMasterServer.Instance.GetPlayerDataByNetworkPlayer(Network.player).slot == UnityMasterServer.MEDUSA) {
 			Hud.currentMessage = "Defend your lair!";
 		} else {
 			Hud.currentMessage = "Defeat the gorgon!";
@@ -111,32 +111,32 @@ public class GameController : MonoBehaviour
 
 	private void Spawn(){
 		switch(UnityMasterServer.Instance.GetPlayerDataByNetworkPlayer(Network.player).slot){
-		case 0:
+		case UnityMasterServer.MEDUSA:
 			_player = (GameObject)Network.Instantiate(medusaPrefab, medusaSpawnPoint.transform.position, medusaSpawnPoint.transform.rotation, 0);
 			_controller = (GameObject)Instantiate (medusaControllerPrefab, medusaSpawnPoint.transform.position, medusaSpawnPoint.transform.rotation);
 			_controlScript = (PlayerController) _player.GetComponent("MedusaController");
 			_controlScript.Init(_controller, medusaSpawnPoint.transform.rotation.eulerAngles.y);
 			
 			break;
-		case 1:
+		case UnityMasterServer.SOLDIER1:
 			_player = (GameObject)Network.Instantiate(soldier1Prefab, soldierSpawnPoints[0].transform.position, soldierSpawnPoints[0].transform.rotation, 0);
 			_controller = (GameObject)Instantiate (soldierControllerPrefab, soldierSpawnPoints[0].transform.position, soldierSpawnPoints[0].transform.rotation);
 			_controlScript = (PlayerController) _player.GetComponent("SoldierController");
 			_controlScript.Init(_controller, soldierSpawnPoints[0].transform.rotation.eulerAngles.y);
 			break;
-		case 2:
+		case UnityMasterServer.SOLDIER2:
 			_player = (GameObject)Network.Instantiate(soldier2Prefab, soldierSpawnPoints[1].transform.position, soldierSpawnPoints[1].transform.rotation, 0);
 			_controller = (GameObject)Instantiate (soldierControllerPrefab, soldierSpawnPoints[1].transform.position, soldierSpawnPoints[1].transform.rotation);
 			_controlScript = (PlayerController) _player.GetComponent("SoldierController");
 			_controlScript.Init(_controller, soldierSpawnPoints[1].transform.rotation.eulerAngles.y);
 			break;
-		case 3:
+		case UnityMasterServer.SOLDIER3:
 			_player = (GameObject)Network.Instantiate(soldier3Prefab, soldierSpawnPoints[2].transform.position, soldierSpawnPoints[2].transform.rotation, 0);
 			_controller = (GameObject)Instantiate (soldierControllerPrefab, soldierSpawnPoints[2].transform.position, soldierSpawnPoints[2].transform.rotation);
 			_controlScript = (PlayerController) _player.GetComponent("SoldierController");
 			_controlScript.Init(_controller, soldierSpawnPoints[2].transform.rotation.eulerAngles.y);
 			break;
-		case 4:
+		case UnityMasterServer.SOLDIER4:
 			_player = (GameObject)Network.Instantiate(soldier4Prefab, soldierSpawnPoints[3].transform.position, soldierSpawnPoints[3].transform.rotation, 0);
 			_controller = (GameObject)Instantiate (soldierControllerPrefab, soldierSpawnPoints[3].transform.position, soldierSpawnPoints[3].transform.rotation);
 			_controlScript = (PlayerController) _player.GetComponent("SoldierController");
@@ -160,23 +160,23 @@ public class GameController : MonoBehaviour
 	}
 
 	private void CheckForGameOver(){
-		PlayerData player = UnityMasterServer.Instance.GetPlayerInSlot(0); //Medusa
+		PlayerData player = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.MEDUSA);
 		if(player != null && player.model != null && player.isDead == true){
 			networkView.RPC("GameOver", RPCMode.All, "soldiers");
 		} else {
-			player = UnityMasterServer.Instance.GetPlayerInSlot(1); //Soldier 1
+			player = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.SOLDIER1);
 			if(player != null && player.model != null && player.isDead == false){
 				return;
 			} else {
-				player = UnityMasterServer.Instance.GetPlayerInSlot(2); //Soldier 2
+				player = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.SOLDIER2);
 				if(player != null && player.model != null && player.isDead == false){
 					return;
 				} else {
-					player = UnityMasterServer.Instance.GetPlayerInSlot(3); //Soldier 3
+					player = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.SOLDIER3);
 					if(player != null && player.model != null && player.isDead == false){
 						return;
 					} else {
-						player = UnityMasterServer.Instance.GetPlayerInSlot(4); //Soldier 4
+						player = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.SOLDIER4);
 						if(player != null && player.model != null && player.isDead == false){
 							return;
 						} else {
@@ -192,7 +192,7 @@ public class GameController : MonoBehaviour
 	void HandleAnimation (int slot, string animation) {
 			GameObject model = UnityMasterServer.Instance.GetPlayerInSlot(slot).model;
 		if(model != null) {
-			if(slot == 0) {
+			if(slot == UnityMasterServer.MEDUSA) {
 				MedusaController c = (MedusaController)model.GetComponent("MedusaController");
 				c.SetAnimation(animation);
 			} else {
@@ -213,8 +213,8 @@ public class GameController : MonoBehaviour
 
 	[RPC]
 	public void HandleSwordHit(int soldierSlot){
-		GameObject medusa = UnityMasterServer.Instance.GetPlayerInSlot(0).model;
-		UnityMasterServer.Instance.GetPlayerInSlot(0).isDead = true;
+		GameObject medusa = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.MEDUSA).model;
+		UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.MEDUSA).isDead = true;
 		MedusaController medusaController = (MedusaController)medusa.GetComponent("MedusaController");
 		medusaController.OnStruckByWeapon();
 
@@ -222,7 +222,7 @@ public class GameController : MonoBehaviour
 		SoldierController soldierController = (SoldierController)soldier.GetComponent("SoldierController");
 		soldierController.OnKilledMedusa();
 
-		Hud.currentMessage = UnityMasterServer.Instance.GetPlayerInSlot(0).name + " was killed by " + UnityMasterServer.Instance.GetPlayerInSlot(soldierSlot).name;
+		Hud.currentMessage = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.MEDUSA).name + " was killed by " + UnityMasterServer.Instance.GetPlayerInSlot(soldierSlot).name;
 		if(Network.isServer){
 			CheckForGameOver();
 		}

@@ -41,34 +41,34 @@ public class RoomGUI : MonoBehaviour {
 			}
 			
 			if(!UnityMasterServer.Instance.IsInGame) {
-				string medusaText = GetSlotPlayerText(0);
+				string medusaText = GetSlotPlayerText(UnityMasterServer.MEDUSA);
 				GUI.Label(new Rect(10,40,90,30), "Medusa:");
 				if(GUI.Button(new Rect(100,40,100,30), medusaText) && _interactionEnabled) {
-					OnSlotClicked(0);
+					OnSlotClicked(UnityMasterServer.MEDUSA);
 				}
 				
-				string soldier1Text = GetSlotPlayerText(1);
+				string soldier1Text = GetSlotPlayerText(UnityMasterServer.SOLDIER1);
 				GUI.Label(new Rect(10,80,90,30), "Soldier 1:");
 				if(GUI.Button(new Rect(100,80,100,30), soldier1Text) && _interactionEnabled) {
-					OnSlotClicked(1);
+					OnSlotClicked(UnityMasterServer.SOLDIER1);
 				}
 				
-				string soldier2Text = GetSlotPlayerText(2);
+				string soldier2Text = GetSlotPlayerText(UnityMasterServer.SOLDIER2);
 				GUI.Label(new Rect(10,120,90,30), "Soldier 2:");
 				if(GUI.Button(new Rect(100,120,100,30), soldier2Text) && _interactionEnabled) {
-					OnSlotClicked(2);
+					OnSlotClicked(UnityMasterServer.SOLDIER2);
 				}
 				
-				string soldier3Text = GetSlotPlayerText(3);
+				string soldier3Text = GetSlotPlayerText(UnityMasterServer.SOLDIER3);
 				GUI.Label(new Rect(10,160,90,30), "Soldier 3:");
 				if(GUI.Button(new Rect(100,160,100,30), soldier3Text) && _interactionEnabled) {
-					OnSlotClicked(3);
+					OnSlotClicked(UnityMasterServer.SOLDIER3);
 				}
 				
-				string soldier4Text = GetSlotPlayerText(4);
+				string soldier4Text = GetSlotPlayerText(UnityMasterServer.SOLDIER4);
 				GUI.Label(new Rect(10,200,90,30), "Soldier 4:");
 				if(GUI.Button(new Rect(100,200,100,30), soldier4Text) && _interactionEnabled) {
-					OnSlotClicked(4);
+					OnSlotClicked(UnityMasterServer.SOLDIER4);
 				}
 				
 				if(UnityMasterServer.Instance.readyForMatch) {
@@ -108,7 +108,7 @@ public class RoomGUI : MonoBehaviour {
 						_currentButtonScript.Highlight();
 					}
 					if(_interactionEnabled && !UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection"))) {
-						OnSlotClicked(0);
+						OnSlotClicked(UnityMasterServer.MEDUSA);
 					}
 					break;
 				case "Soldier1Slot":
@@ -117,7 +117,7 @@ public class RoomGUI : MonoBehaviour {
 						_currentButtonScript.Highlight();
 					}
 					if(_interactionEnabled && !UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection"))) {
-						OnSlotClicked(1);
+						OnSlotClicked(UnityMasterServer.SOLDIER1);
 					}
 					break;
 				case "Soldier2Slot":
@@ -126,7 +126,7 @@ public class RoomGUI : MonoBehaviour {
 						_currentButtonScript.Highlight();
 					}
 					if(_interactionEnabled && !UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection"))) {
-						OnSlotClicked(2);
+						OnSlotClicked(UnityMasterServer.SOLDIER2);
 					}
 					break;
 				case "Soldier3Slot":
@@ -135,7 +135,7 @@ public class RoomGUI : MonoBehaviour {
 						_currentButtonScript.Highlight();
 					}
 					if(_interactionEnabled && !UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection"))) {
-						OnSlotClicked(3);
+						OnSlotClicked(UnityMasterServer.SOLDIER3);
 					}
 					break;
 				case "Soldier4Slot":
@@ -144,7 +144,7 @@ public class RoomGUI : MonoBehaviour {
 						_currentButtonScript.Highlight();
 					}
 					if(_interactionEnabled && !UnityMasterServer.Instance.debug && (Input.GetButtonUp("ConfirmSelection"))) {
-						OnSlotClicked(4);
+						OnSlotClicked(UnityMasterServer.SOLDIER4);
 					}
 					break;
 				case "LobbyButton":
@@ -165,19 +165,19 @@ public class RoomGUI : MonoBehaviour {
 		}
 
 		TextButton button = (TextButton) medusaSlot.GetComponent(typeof(TextButton));
-		button.SetText(GetSlotPlayerText(0));
+		button.SetText(GetSlotPlayerText(UnityMasterServer.MEDUSA));
 			
 		button = (TextButton) soldier1Slot.GetComponent(typeof(TextButton));
-		button.SetText(GetSlotPlayerText(1));
+		button.SetText(GetSlotPlayerText(UnityMasterServer.SOLDIER1));
 			
 		button = (TextButton) soldier2Slot.GetComponent(typeof(TextButton));
-		button.SetText(GetSlotPlayerText(2));
+		button.SetText(GetSlotPlayerText(UnityMasterServer.SOLDIER2));
 			
 		button = (TextButton) soldier3Slot.GetComponent(typeof(TextButton));
-		button.SetText(GetSlotPlayerText(3));
+		button.SetText(GetSlotPlayerText(UnityMasterServer.SOLDIER3));
 			
 		button = (TextButton) soldier4Slot.GetComponent(typeof(TextButton));
-		button.SetText(GetSlotPlayerText(4));
+		button.SetText(GetSlotPlayerText(UnityMasterServer.SOLDIER4));
 		
 		int roomPlayerCount = 0;
 		foreach(PlayerData data in UnityMasterServer.Instance.players) {
@@ -187,7 +187,7 @@ public class RoomGUI : MonoBehaviour {
 		}
 		if(UnityMasterServer.Instance.readyForMatch) {
 			nextRoundText.text = "Starts in: " + (Mathf.FloorToInt(UnityMasterServer.Instance.timeUntilMatch)).ToString() + " seconds...";
-		} else if(!UnityMasterServer.Instance.IsSlotTaken(0) && roomPlayerCount == UnityMasterServer.Instance.players.Count) {
+		} else if(!UnityMasterServer.Instance.IsSlotTaken(UnityMasterServer.MEDUSA) && roomPlayerCount == UnityMasterServer.Instance.players.Count) {
 			nextRoundText.text = "Waiting for Medusa...";
 		} else {
 			nextRoundText.text = "Waiting for players...";
@@ -203,7 +203,7 @@ public class RoomGUI : MonoBehaviour {
 		if(UnityMasterServer.Instance.IsSlotTaken(slot)) {
 			return UnityMasterServer.Instance.GetPlayerInSlot(slot).name;
 		} else {
-			if(slot == 0) {
+			if(slot == UnityMasterServer.MEDUSA) {
 				return "Medusa";
 			} else {
 				return "Soldier";

@@ -167,7 +167,7 @@ public class SoldierController : PlayerController {
 				
 					// check for hit
 					if (!_isTurnedToStone) {
-						GameObject enemy = UnityMasterServer.Instance.GetPlayerInSlot(0).model;
+						GameObject enemy = UnityMasterServer.Instance.GetPlayerInSlot(UnityMasterServer.MEDUSA).model;
 						Vector3 targetDir = enemy.transform.position - transform.position;
 						float distance = Vector3.Distance(enemy.transform.position, transform.position);
 						float angle = Vector3.Angle(targetDir, transform.forward);
