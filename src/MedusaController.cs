@@ -43,9 +43,9 @@ public class MedusaController : PlayerController
 		_medusaBody = transform.Find("Body/Medusa");
 		_currentState = PlayerController.STATE_IDLE;
 		_animation = (Animation) transform.Find("Body/Medusa").GetComponent(typeof(Animation));
-		_animation["Attacking"].layer = 10;
-		_animation["Attacking"].blendMode = AnimationBlendMode.Additive;
-		_animation["Attacking"].AddMixingTransform(transform.Find("Body/Medusa/MedusaRigged:Hips/MedusaRigged:Spine_Lower"));
+		_animation[PlayerController.STATE_ATTACKING].layer = 10;
+		_animation[PlayerController.STATE_ATTACKING].blendMode = AnimationBlendMode.Additive;
+		_animation[PlayerController.STATE_ATTACKING].AddMixingTransform(transform.Find("Body/Medusa/MedusaRigged:Hips/MedusaRigged:Spine_Lower"));
 		_animation.Play(PlayerController.STATE_IDLE);
 		_gazeHits = new List<GameObject>();
 		
