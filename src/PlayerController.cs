@@ -111,9 +111,7 @@ public class PlayerController : MonoBehaviour {
 		if (controlScheme == CONTROL_SCHEME_MOUSE_BODY) {
 			_cameraOffset = _initialRotation;
 		} else if (controlScheme == CONTROL_SCHEME_BODY_FOLLOW) {
-			float rotation = 0.0f;
-
-			_cameraOffset = rotation - transform.rotation.eulerAngles.y;
+			_cameraOffset = -transform.rotation.eulerAngles.y;
 		}
 
 		// reset rotation value
