@@ -178,7 +178,6 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		internal bool started;
-		internal readonly List<KeyValuePair<IEnumerator, bool>> routines = new List<KeyValuePair<IEnumerator, bool>>();
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
