@@ -202,8 +202,8 @@ namespace UnityEngine
 					if (s == null || !go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0 || go.transform.root == ignore) continue;
 					float r = s.radius + radius;
 					Vector3 center = go.transform.position, toCenter = center - origin;
-					float along = Vector3.Dot(toCenter, dir), d2 = Vector3.Dot(toCenter, toCenter) - along * along;
-					if (Vector3.Dot(toCenter, toCenter) < r * r * 0.99f || d2 > r * r || along < 0) continue;
+					float distance2 = Vector3.Dot(toCenter, toCenter), along = Vector3.Dot(toCenter, dir), d2 = distance2 - along * along;
+					if (distance2 < r * r * 0.99f || d2 > r * r || along < 0) continue;
 					float t = Math.Max(0, along - (float)Math.Sqrt(r * r - d2));
 					if (t > maxDistance) continue;
 					Vector3 point = origin + dir * t;
